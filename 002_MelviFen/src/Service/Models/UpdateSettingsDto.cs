@@ -38,4 +38,5 @@ public class UpdateSettingsDto
     public string? CodeAnalysersEndpoint { get; set; }
     public string? ComputeFingerprintEndpoint { get; set; }
     public string? RegisterExperimentEndpoint { get; set; }
+    public bool? EnableAutoUpdate { get; set; }
 }

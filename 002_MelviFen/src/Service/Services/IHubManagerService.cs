@@ -1,6 +1,5 @@
 using System.Threading.Channels;
 using MelviFen.Service.Models;
-using MelviFen.Shared.Events;
 
 namespace MelviFen.Service.Services;
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Options;
 using MelviFen.Service.Models;
 using MelviFen.Service.Signals;
-using MelviFen.Shared.Constants;
 using MelviFen.Shared.Models;
 using MelviFen.Shared.Settings;
 

@@ -12,10 +12,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 using MelviFen.Service.Models;
-using MelviFen.Service.Models.Wifi;
-using MelviFen.Service.Models.Docker;
 using MelviFen.Service.Services;
-using MelviFen.Shared.Messages;
 using MelviFen.Shared.Settings;
 using MelviFen.Shared.Utilities;
 
@@ -182,6 +179,8 @@ public class PortalSignals
                         settingsDict["ComputeFingerprintEndpoint"] = updateSettingsDto.ComputeFingerprintEndpoint;
                     if (updateSettingsDto.RegisterExperimentEndpoint != null)
                         settingsDict["RegisterExperimentEndpoint"] = updateSettingsDto.RegisterExperimentEndpoint;
+                    if (updateSettingsDto.EnableAutoUpdate.HasValue)
+                        settingsDict["EnableAutoUpdate"] = updateSettingsDto.EnableAutoUpdate.Value;
 
                     _logger.LogInformation("Updated settings with provided values");
 
