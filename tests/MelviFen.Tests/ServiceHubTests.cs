@@ -108,14 +108,9 @@ public class ServiceHubTests(ServiceFixture fixture)
         Assert.Equal("2.1.0", settings.GetProperty("DeployVersion").GetString());
         Assert.True(settings.GetProperty("EnableAutoUpdate").GetBoolean());
 
-        // The service reloads appsettings.json on change
-        JsonElement configuration = default;
-        for (var i = 0; i < 50 && configuration.ValueKind == JsonValueKind.Undefined; i++, await Task.Delay(100))
-        {
-            var current = JsonDocument.Parse(await hub.InvokeAsync<string>("GetConfiguration")).RootElement;
-            if (current.GetProperty("NodeId").GetString() == nodeId && current.GetProperty("EnableAutoUpdate").GetBoolean())
-                configuration = current;
-        }
+        var configuration = JsonDocument.Parse(await hub.InvokeAsync<string>("GetConfiguration")).RootElement;
+        Assert.Equal(nodeId, configuration.GetProperty("NodeId").GetString());
+        Assert.True(configuration.GetProperty("EnableAutoUpdate").GetBoolean());
         Assert.Equal("2.1.0", configuration.GetProperty("DeployVersion").GetString());
 
         Assert.StartsWith("SUCCESS:", await hub.InvokeAsync<string>("DisableAutoUpdate"));

@@ -23,14 +23,17 @@ public class PortalSignals
     private Microsoft.Extensions.Logging.ILogger<PortalSignals> _logger;
     private readonly Microsoft.Extensions.Options.IOptionsMonitor<MelviFen.Shared.Settings.Settings> _settings;
     private readonly MelviFen.Service.Services.IHubManagerService _hubManagerService;
+    private readonly IConfiguration _configuration;
     public PortalSignals(
         Microsoft.Extensions.Logging.ILogger<PortalSignals> logger,
         Microsoft.Extensions.Options.IOptionsMonitor<MelviFen.Shared.Settings.Settings> settings,
-        MelviFen.Service.Services.IHubManagerService hubManagerService)
+        MelviFen.Service.Services.IHubManagerService hubManagerService,
+        IConfiguration configuration)
     {
         _logger = logger;
         _settings = settings;
         _hubManagerService = hubManagerService;
+        _configuration = configuration;
     }
 
     /// <summary>
@@ -199,6 +202,8 @@ public class PortalSignals
 
             // Write to file
             await File.WriteAllTextAsync(appsettingsPath, updatedJson);
+            // Reload now, so that the settings returned below (and read next) are the new ones
+            ((IConfigurationRoot)_configuration).Reload();
 
             _logger.LogInformation("Configuration written to: {Path}", appsettingsPath);
             MelviFen.Service.Models.UpdateSettingsDto result = new MelviFen.Service.Models.UpdateSettingsDto();
