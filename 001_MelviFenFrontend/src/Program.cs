@@ -1,5 +1,6 @@
 using Terminal.Gui.App;
 using Terminal.Gui.Input;
+using Terminal.Gui.Drivers;
 using Terminal.Gui.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
@@ -20,6 +21,8 @@ namespace MelviFen.Frontend;
 class Program
 {
     private static IServiceProvider? _serviceProvider;
+    // Signal handlers stay registered only while their registrations are alive
+    private static readonly List<PosixSignalRegistration> _signalRegistrations = new();
 
     public static async Task Main(string[] args)
     {
@@ -237,26 +240,26 @@ class Program
         };
 
         // Linux / Unix Signals
-        PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
+        _signalRegistrations.Add(PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
         {
             AppLogger.LogInfo("SIGTERM received (Docker stop/systemd)");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
             ctx.Cancel = true;
-        });
+        }));
 
-        PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx =>
+        _signalRegistrations.Add(PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx =>
         {
             AppLogger.LogInfo("SIGINT received");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
             ctx.Cancel = true;
-        });
+        }));
 
-        PosixSignalRegistration.Create(PosixSignal.SIGHUP, ctx =>
+        _signalRegistrations.Add(PosixSignalRegistration.Create(PosixSignal.SIGHUP, ctx =>
         {
             AppLogger.LogInfo("SIGHUP received (terminal hangup)");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
             ctx.Cancel = true;
-        });
+        }));
 
         // SYSTEM / WINDOWS SERVICE
         // Service Stop / Restart

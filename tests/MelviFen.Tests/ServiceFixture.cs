@@ -27,6 +27,8 @@ public class ServiceFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(DataPath);
+        // The test process's own data folder too (the frontend's log, the registry test)
+        Environment.SetEnvironmentVariable("MELVIFEN_DATA_PATH", DataPath);
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(RepoRoot, "002_MelviFen/src/Service/appsettings.json")))!;
         settings["Settings"]!["SignalRHubUrl"] = HubUrl;
         settings["Settings"]!["PortalBaseUrl"] = StandInUrl;

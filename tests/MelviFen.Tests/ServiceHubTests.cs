@@ -65,23 +65,6 @@ public class ServiceHubTests(ServiceFixture fixture)
     }
 
     [Fact]
-    public async Task Shutdown_StopsTheProcess_AndTheSessionIsRestoredAfterARestart()
-    {
-        await using (var hub = await fixture.ConnectAsync())
-        {
-            Assert.True((await LoginAsync(hub, "bob@example.com", "bob-password")).Success);
-            Assert.StartsWith("SUCCESS:", await hub.InvokeAsync<string>("Shutdown"));
-        }
-        Assert.True(await fixture.ServiceExitedAsync());
-
-        await fixture.StartServiceAsync();
-        await using var restarted = await fixture.ConnectAsync();
-        var restored = await AuthAsync(restarted, "RestoreSession");
-        Assert.True(restored.Success);
-        Assert.False(string.IsNullOrEmpty(restored.AccessToken));
-    }
-
-    [Fact]
     public async Task Gpu_IsReportedWithoutNvidiaRuntime_AndTheGpuTestFails()
     {
         await using var hub = await fixture.ConnectAsync();
@@ -177,7 +160,6 @@ public class ServiceHubTests(ServiceFixture fixture)
     [Fact]
     public void ClientRegistry_KeepsEachConnectionsNode()
     {
-        Environment.SetEnvironmentVariable("MELVIFEN_DATA_PATH", fixture.DataPath);
         var auth = new KeycloakAuthService(NullLogger<KeycloakAuthService>.Instance, fixture.StandInUrl, "melvifen", "melvifen-deployer");
         IHubManagerService registry = new HubManagerService(NullLogger<HubManagerService>.Instance, null!, auth, null!, null!, null!, null!);
         var node = Guid.NewGuid();

@@ -118,12 +118,12 @@ public class InstallerWindow : WindowView
 
                         if (success)
                         {
-                            MessageBoxView.Query(title, message, "Ok");
+                            MessageBoxView.Query(App, title, message, "Ok");
                             NavigateToDashboard();
                         }
                         else
                         {
-                            MessageBoxView.ErrorQuery(title, message, "Ok");
+                            MessageBoxView.ErrorQuery(App, title, message, "Ok");
                         }
                     });
                 }
@@ -136,7 +136,7 @@ public class InstallerWindow : WindowView
                         _installButton.Enabled = true;
                         _statusLabel.Text = $"Error: {ex.Message}";
 
-                        MessageBoxView.ErrorQuery("Start Node Engine Error", ex.Message, "Ok");
+                        MessageBoxView.ErrorQuery(App, "Start Node Engine Error", ex.Message, "Ok");
                     });
                 }
             });

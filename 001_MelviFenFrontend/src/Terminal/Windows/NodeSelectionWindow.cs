@@ -14,7 +14,7 @@ using MelviFen.Frontend.Logging;
 using MelviFen.Frontend.Services;
 using MelviFen.Shared.Settings;
 using ButtonView = Terminal.Gui.Views.Button;
-using ComboBoxView = Terminal.Gui.Views.ComboBox;
+using ComboBoxView = Terminal.Gui.Views.ListView;
 using LabelView = Terminal.Gui.Views.Label;
 using WindowView = Terminal.Gui.Views.Window;
 
@@ -104,7 +104,7 @@ public class NodeSelectionWindow : WindowView
             
             if (_nodeComboBox.SelectedItem >= 0 && _nodeComboBox.SelectedItem < _nodes.Count)
             {
-                var selectedNode = _nodes[_nodeComboBox.SelectedItem];
+                var selectedNode = _nodes[_nodeComboBox.SelectedItem.Value];
                 AppLogger.LogInfo($"Node selected via button: {selectedNode.Name} (Id: {selectedNode.Id})");
 
                 // Disable button while processing

@@ -38,12 +38,12 @@ public class TerminalLoginWindow : Window
         {
             Application.Invoke(() =>
             {
-                MessageBox.ErrorQuery("Authentication Error", message, ["Ok"]);
+                MessageBox.ErrorQuery(App, "Authentication Error", message, ["Ok"]);
             });
         };
         _signalRService.OnAuthenticationFailed += _authFailedHandler;
 
-        Title = $"MelviFen Terminal ({Application.QuitKey} to quit)";
+        Title = $"MelviFen Terminal ({Application.KeyBindings.GetFirstFromCommands(Command.Quit)} to quit)";
 
         // Create labels
         var lblEmail = new Label
@@ -167,7 +167,7 @@ public class TerminalLoginWindow : Window
                             {
                                 errorMessage += $"\n\nDetails: {result.Details}";
                             }
-                            MessageBox.ErrorQuery("Login Failed", errorMessage, ["Ok"]);
+                            MessageBox.ErrorQuery(App, "Login Failed", errorMessage, ["Ok"]);
                             Program.SendAction($"Login Failed: {result.Error ?? "Unknown error"}");
                         }
                     });
@@ -179,7 +179,7 @@ public class TerminalLoginWindow : Window
                     {
                         btnLogin.Enabled = true;
                         btnLogin.Text = "Login";
-                        MessageBox.ErrorQuery("Error", $"An unexpected error occurred:\n{ex.Message}", ["Ok"]);
+                        MessageBox.ErrorQuery(App, "Error", $"An unexpected error occurred:\n{ex.Message}", ["Ok"]);
                     });
                 }
             });

@@ -106,7 +106,7 @@ public class WelcomeBackWindow : Window
                     }
                 });
             });
-        }, null, 2000, Timeout.Infinite);
+        }, null, 2000, System.Threading.Timeout.Infinite);
     }
 
     protected override void Dispose(bool disposing)
