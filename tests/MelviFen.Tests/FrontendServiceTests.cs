@@ -1,6 +1,4 @@
 using MelviFen.Frontend.Services;
-using MelviFen.Shared.Settings;
-using Microsoft.Extensions.Options;
 
 namespace MelviFen.Tests;
 
@@ -10,18 +8,10 @@ namespace MelviFen.Tests;
 [Collection("service")]
 public class FrontendServiceTests(ServiceFixture fixture)
 {
-    private async Task<SignalRFrontendService> StartFrontendAsync()
-    {
-        var frontend = new SignalRFrontendService(Options.Create(new Settings { SignalRHubUrl = fixture.HubUrl }));
-        await frontend.StartAsync(CancellationToken.None);
-        Assert.True(await frontend.WaitForConnectionReadyAsync(TimeSpan.FromSeconds(10)));
-        return frontend;
-    }
-
     [Fact]
     public async Task Login_SignsInWithTheRightPasswordOnly()
     {
-        var frontend = await StartFrontendAsync();
+        var frontend = await fixture.StartFrontendAsync();
 
         var wrong = await frontend.LoginAsync("alice@example.com", "wrong-password");
         Assert.False(wrong.Success);
@@ -38,15 +28,16 @@ public class FrontendServiceTests(ServiceFixture fixture)
     [Fact]
     public async Task ShutdownCommand_StopsTheService_AndTheSessionIsRestoredAfterARestart()
     {
-        var frontend = await StartFrontendAsync();
+        var frontend = await fixture.StartFrontendAsync();
         Assert.True((await frontend.LoginAsync("bob@example.com", "bob-password")).Success);
 
+        // As the frontend exits: the shutdown command, then its connection closes (else it reconnects and holds the server open)
         await frontend.SendShutdownCommandAsync();
-        Assert.True(await fixture.ServiceExitedAsync());
         await frontend.StopAsync(CancellationToken.None);
+        Assert.True(await fixture.ServiceExitedAsync());
 
         await fixture.StartServiceAsync();
-        var restarted = await StartFrontendAsync();
+        var restarted = await fixture.StartFrontendAsync();
         Assert.True(await restarted.TryRestoreSessionAsync());
         Assert.False(string.IsNullOrEmpty(restarted.AccessToken));
         await restarted.StopAsync(CancellationToken.None);
@@ -55,7 +46,7 @@ public class FrontendServiceTests(ServiceFixture fixture)
     [Fact]
     public async Task NodeSelection_ConfiguresTheNode_ThenTheEngineStarts()
     {
-        var frontend = await StartFrontendAsync();
+        var frontend = await fixture.StartFrontendAsync();
         var nodeId = Guid.NewGuid().ToString();
 
         Assert.False(await frontend.ConfigureWithDeploymentIntentAsync("not-a-node-id"));

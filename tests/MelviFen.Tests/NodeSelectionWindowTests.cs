@@ -1,7 +1,4 @@
-using MelviFen.Frontend.Services;
 using MelviFen.Frontend.Terminal.Windows;
-using MelviFen.Shared.Settings;
-using Microsoft.Extensions.Options;
 using Terminal.Gui.App;
 using Terminal.Gui.Input;
 using Terminal.Gui.Views;
@@ -17,15 +14,12 @@ public class NodeSelectionWindowTests(ServiceFixture fixture)
     [Fact]
     public async Task ListsOnlyRegisteredNodes_AndSelectNodeConfiguresTheChosenOne()
     {
-        var settings = Options.Create(new Settings { SignalRHubUrl = fixture.HubUrl, PortalBaseUrl = fixture.StandInUrl });
-        var frontend = new SignalRFrontendService(settings);
-        await frontend.StartAsync(CancellationToken.None);
-        Assert.True(await frontend.WaitForConnectionReadyAsync(TimeSpan.FromSeconds(10)));
+        var frontend = await fixture.StartFrontendAsync();
         Assert.True((await frontend.LoginAsync("alice@example.com", "alice-password")).Success);
 
         Application.Init("ansi");
         var dashboard = new DashboardWindow(frontend);
-        var window = new NodeSelectionWindow(frontend, dashboard, new InstallerWindow(frontend, dashboard), settings);
+        var window = new NodeSelectionWindow(frontend, dashboard, new InstallerWindow(frontend, dashboard), fixture.FrontendSettings);
         var nodes = window.SubViews.OfType<ListView>().Single();
         var top = new Window();
         top.Add(window);

@@ -2,7 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using MelviFen.Frontend.Services;
+using MelviFen.Shared.Settings;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Options;
 
 namespace MelviFen.Tests;
 
@@ -72,6 +75,19 @@ public class ServiceFixture : IAsyncLifetime
             .Build();
         await connection.StartAsync();
         return connection;
+    }
+
+    /// <summary>
+    /// The frontend's settings as its appsettings.json gives them here: the service's hub and the portal stand-in
+    /// </summary>
+    public IOptions<Settings> FrontendSettings => Options.Create(new Settings { SignalRHubUrl = HubUrl, PortalBaseUrl = StandInUrl });
+
+    public async Task<SignalRFrontendService> StartFrontendAsync()
+    {
+        var frontend = new SignalRFrontendService(FrontendSettings);
+        await frontend.StartAsync(CancellationToken.None);
+        Assert.True(await frontend.WaitForConnectionReadyAsync(TimeSpan.FromSeconds(10)));
+        return frontend;
     }
 
     public string ReadSettingsFile() => File.ReadAllText(Path.Combine(DataPath, "appsettings.json"));
