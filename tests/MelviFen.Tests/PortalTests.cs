@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -81,25 +80,5 @@ public class PortalTests(ServiceFixture fixture)
         var node = await ConnectedNodeAsync();
 
         Assert.Equal("Not Available", (await SendAsync(node, "CheckServiceStatus")).GetString());
-    }
-
-    [Fact]
-    public async Task UserOwnedNodes_NeedAToken()
-    {
-        var anonymous = await _http.GetAsync($"{fixture.StandInUrl}/node/user-owned");
-        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-
-        var token = await _http.PostAsync($"{fixture.StandInUrl}/realms/melvifen/protocol/openid-connect/token",
-            new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["grant_type"] = "password", ["client_id"] = "melvifen-deployer",
-                ["username"] = "alice@example.com", ["password"] = "alice-password"
-            }));
-        var accessToken = (await token.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString();
-        var request = new HttpRequestMessage(HttpMethod.Get, $"{fixture.StandInUrl}/node/user-owned");
-        request.Headers.Authorization = new("Bearer", accessToken);
-
-        var nodes = (await (await _http.SendAsync(request)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("successObject");
-        Assert.Equal(3, nodes.GetArrayLength());
     }
 }

@@ -122,7 +122,7 @@ public class ServiceHubTests(ServiceFixture fixture)
 
         var logs = await hub.InvokeAsync<string>("GetEngineLogs", DateTime.UtcNow.AddMinutes(-1), null);
         Assert.Contains("engine setting DockerContainerName", logs);
-        Assert.DoesNotContain("engine ready", await hub.InvokeAsync<string>("GetEngineLogs", null, DateTime.UtcNow.AddHours(-1)));
+        Assert.Equal("SUCCESS:", await hub.InvokeAsync<string>("GetEngineLogs", null, DateTime.UtcNow.AddHours(-1)));
 
         Assert.StartsWith("SUCCESS:", await hub.InvokeAsync<string>("UninstallEngine"));
         Assert.Equal("False", await hub.InvokeAsync<string>("IsEngineInstalled"));
