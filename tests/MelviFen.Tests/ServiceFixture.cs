@@ -105,7 +105,7 @@ public class ServiceFixture : IAsyncLifetime
     private static string BinPath(string project, string file) =>
         Path.Combine(RepoRoot, project, "bin", _configuration, "net10.0", file);
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

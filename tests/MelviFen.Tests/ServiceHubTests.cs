@@ -51,6 +51,19 @@ public class ServiceHubTests(ServiceFixture fixture)
     }
 
     [Fact]
+    public async Task Refresh_KeepsTheSession_WhenKeycloakCannotBeReached()
+    {
+        var online = new KeycloakAuthService(NullLogger<KeycloakAuthService>.Instance, fixture.StandInUrl, "melvifen", "melvifen-deployer");
+        Assert.True((await online.LoginAsync("alice@example.com", "alice-password")).Success);
+
+        var offline = new KeycloakAuthService(NullLogger<KeycloakAuthService>.Instance,
+            $"http://127.0.0.1:{ServiceFixture.FreePort()}", "melvifen", "melvifen-deployer");
+        Assert.True(await offline.TryRestoreSessionAsync());
+        Assert.False(await offline.RefreshTokenAsync());
+        Assert.True(offline.IsAuthenticated);
+    }
+
+    [Fact]
     public async Task Login_IsRefused_ForAWrongPasswordOrUnreadableLoginData()
     {
         await using var hub = await fixture.ConnectAsync();

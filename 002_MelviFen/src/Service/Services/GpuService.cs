@@ -327,8 +327,8 @@ public class GpuService
                 var outputTask = process.StandardOutput.ReadToEndAsync();
                 var processTask = process.WaitForExitAsync();
 
-                // Wait for either the output to be read or timeout
-                Task.WaitAny(new[] { outputTask, processTask }, cancellationToken);
+                // Wait for the output to be read and the process to exit, or cancellation
+                Task.WaitAll(new[] { outputTask, processTask }, cancellationToken);
 
                 string output = outputTask.Result;
                 if (process.ExitCode == 0 && output.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase))
@@ -418,8 +418,9 @@ public class GpuService
             var minorPart = parts[3];
             if (minorPart.Length >= 2)
             {
-                var major = $"{minorPart[0]}{majorPart}";
-                var minor = minorPart.Substring(1, 2);
+                var digits = $"{majorPart}{minorPart.PadLeft(4, '0')}";
+                var major = digits[^5..^2];
+                var minor = digits[^2..];
                 return $"{major}.{minor}";
             }
         }
@@ -562,7 +563,7 @@ public class GpuService
             var pullStartInfo = new ProcessStartInfo
             {
                 FileName = "docker",
-                Arguments = "pull nvidia/cuda:base",
+                Arguments = "pull nvidia/cuda:12.6.0-base-ubuntu24.04",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -610,7 +611,7 @@ public class GpuService
 
                 try
                 {
-                    Task.WaitAny(new[] { outputTask, errorTask, processTask }, timeoutCts.Token);
+                    Task.WaitAll(new[] { outputTask, errorTask, processTask }, timeoutCts.Token);
 
                     // Check both exit code and output contains nvidia info
                     string output = outputTask.Result;

@@ -316,12 +316,12 @@ namespace MelviFen.Service.Services
             }
             catch (OperationCanceledException)
             {
-                _currentToken = null;
+                _logger.LogWarning("Token refresh was cancelled");
                 return false;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _currentToken = null;
+                _logger.LogWarning(ex, "Token refresh failed: {Message}", ex.Message);
                 return false;
             }
         }
@@ -390,7 +390,9 @@ namespace MelviFen.Service.Services
                 }
 
                 _logger.LogInformation("Token refresh failed");
-                await DeleteTokenAsync(cancellationToken);
+                // Keycloak refused the refresh token (it cleared the session); else the saved session stays for a later try
+                if (_currentToken == null)
+                    await DeleteTokenAsync(cancellationToken);
                 return false;
             }
             catch (OperationCanceledException)

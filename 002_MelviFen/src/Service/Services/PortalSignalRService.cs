@@ -17,6 +17,8 @@ public class PortalSignalRService : IHostedService, IDisposable
     private readonly KeycloakAuthService _authService;
     private PeriodicTimer? _nodeIdCheckTimer;
     private IServiceScopeFactory _scopeFactory;
+    private readonly CancellationTokenSource _stoppingCts = new();
+    private Task? _connectLoop;
 
     public PortalSignalRService(
         ILogger<PortalSignalRService> logger,
@@ -34,7 +36,7 @@ public class PortalSignalRService : IHostedService, IDisposable
     {
         _nodeIdCheckTimer = new PeriodicTimer(TimeSpan.FromSeconds(10));
 
-        WaitForNodeIdAndConnectAsync(cancellationToken);
+        _connectLoop = WaitForNodeIdAndConnectAsync(_stoppingCts.Token);
     }
 
     private async Task WaitForNodeIdAndConnectAsync(CancellationToken cancellationToken)
@@ -67,6 +69,8 @@ public class PortalSignalRService : IHostedService, IDisposable
     public async Task StopAsync(CancellationToken cancellationToken)
     {
         _nodeIdCheckTimer?.Dispose();
+        _stoppingCts.Cancel();
+        if (_connectLoop != null) await _connectLoop;
 
         if (_hubConnection == null) return;
 
@@ -74,6 +78,7 @@ public class PortalSignalRService : IHostedService, IDisposable
         {
             await _hubConnection.StopAsync(cancellationToken);
             await _hubConnection.DisposeAsync();
+            _hubConnection = null;
         }
         catch (Exception ex)
         {
@@ -88,7 +93,7 @@ public class PortalSignalRService : IHostedService, IDisposable
 
         try
         {
-            _hubConnection?.DisposeAsync();
+            if (_hubConnection != null) await _hubConnection.DisposeAsync();
             _hubConnection = null;
 
             var hubUrl = $"{_settings.CurrentValue.PortalBaseUrl}/signalr/deployer-hub";
@@ -196,12 +201,14 @@ public class PortalSignalRService : IHostedService, IDisposable
     {
         try
         {
+            _logger.LogInformation("{LogMessage}", logMessage);
             await using var scope = _scopeFactory.CreateAsyncScope();
             var handler = scope.ServiceProvider.GetRequiredService<THandler>();
             return await action(handler);
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "{LogMessage} failed", logMessage);
             return PortalResult.Fail(ex.Message);
         }
     }
@@ -211,12 +218,14 @@ public class PortalSignalRService : IHostedService, IDisposable
     {
         try
         {
+            _logger.LogInformation("{LogMessage}", logMessage);
             await using var scope = _scopeFactory.CreateAsyncScope();
             var handler = scope.ServiceProvider.GetRequiredService<THandler>();
             return await action(handler);
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "{LogMessage} failed", logMessage);
             return PortalResult<T>.Fail(ex.Message);
         }
     }
@@ -225,8 +234,8 @@ public class PortalSignalRService : IHostedService, IDisposable
     {
         try
         {
-            _hubConnection?.StopAsync();
-            _hubConnection?.DisposeAsync();
+            _hubConnection?.StopAsync().GetAwaiter().GetResult();
+            _hubConnection?.DisposeAsync().AsTask().GetAwaiter().GetResult();
             _hubConnection = null;
         }
         catch (Exception ex)
