@@ -51,23 +51,25 @@ class Program
         builder.Logging.ClearProviders();
         builder.Logging.SetMinimumLevel(LogLevel.None);
         
-        var host = builder.Build();
         builder.Configuration.SetBasePath(Utilities.GetApplicationBasePath());
         builder.Configuration.AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
+        var host = builder.Build();
         _serviceProvider = host.Services;
 
         // Start the hosted service in the background
         var hostTask = host.RunAsync();
 
+        // Resolved now: a signal may stop and dispose the host while the UI runs
+        var lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
+
         // Start the terminal UI
         await RunTerminalUI(host.Services);
 
         // When UI exits, stop the host gracefully (only if not already stopping)
-        var lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
         lifetime.StopApplication();
 
         // Wait for host to finish shutdown (with timeout)
-        await hostTask.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.WhenAny(hostTask, Task.Delay(TimeSpan.FromSeconds(5)));
     }
 
     /// <summary>
@@ -167,13 +169,14 @@ class Program
         global::Terminal.Gui.Configuration.ConfigurationManager.Enable(ConfigLocations.All);
         Application.Init();
         
-        // Add ESC key handler to request a graceful shutdown
+        // Add ESC and Ctrl+C key handler to request a graceful shutdown (the terminal UI reads Ctrl+C as a key, not a signal)
         Application.KeyDown += async (sender, key) =>
         {
-            if (key.KeyCode == KeyCode.Esc)
+            if (key.KeyCode == KeyCode.Esc || key == Key.C.WithCtrl)
             {
-                AppLogger.LogInfo("Escape pressed — graceful shutdown");
+                AppLogger.LogInfo($"{key} pressed — graceful shutdown");
                 GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+                if (key == Key.C.WithCtrl) Application.RequestStop(); // Esc is the quit key: it stops the UI itself
             }
         };
         
@@ -223,6 +226,7 @@ class Program
             AppLogger.LogInfo("Application termination requested (Ctrl+C)");
 
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+            StopTerminalUI();
         };
 
         // Process Exit (Coverage Broad)
@@ -244,6 +248,7 @@ class Program
         {
             AppLogger.LogInfo("SIGTERM received (Docker stop/systemd)");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+            StopTerminalUI();
             ctx.Cancel = true;
         }));
 
@@ -251,6 +256,7 @@ class Program
         {
             AppLogger.LogInfo("SIGINT received");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+            StopTerminalUI();
             ctx.Cancel = true;
         }));
 
@@ -258,6 +264,7 @@ class Program
         {
             AppLogger.LogInfo("SIGHUP received (terminal hangup)");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+            StopTerminalUI();
             ctx.Cancel = true;
         }));
 
@@ -274,6 +281,17 @@ class Program
             AppLogger.LogInfo("Domain unload event");
             GracefulShutdownAsync().Wait(TimeSpan.FromSeconds(5));
         };
+    }
+
+    /// <summary>
+    /// Ends the terminal UI after a termination request; before the UI runs, the process exits at once
+    /// </summary>
+    private static void StopTerminalUI()
+    {
+        if (Application.Initialized)
+            Application.Invoke(() => Application.RequestStop());
+        else
+            Environment.Exit(0);
     }
 
     private static async Task GracefulShutdownAsync()
@@ -333,11 +351,11 @@ class Program
                 ?? Utilities.GetEnvironmentVarAllTargets("MONITOR_HUB_URL")
                 ?? section.GetValue<string>(nameof(Settings.SentinelHubUrl));
             
-            options.EnableAutoUpdate = bool.Parse(
+            options.EnableAutoUpdate = bool.TryParse(
                 Utilities.GetEnvironmentVarAllTargets("ENABLE_AUTO_UPDATE")
                 ?? section.GetValue<string>(nameof(Settings.EnableAutoUpdate))
-                ?? "false"
-            );
+                ?? "false", out var enableAutoUpdate
+            ) && enableAutoUpdate;
         });
     }
 

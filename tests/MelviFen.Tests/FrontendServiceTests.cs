@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using MelviFen.Frontend.Services;
 
 namespace MelviFen.Tests;
@@ -41,6 +42,28 @@ public class FrontendServiceTests(ServiceFixture fixture)
         Assert.True(await restarted.TryRestoreSessionAsync());
         Assert.False(string.IsNullOrEmpty(restarted.AccessToken));
         await restarted.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Sigterm_StopsTheTerminalUI_AndTheProgramExits()
+    {
+        var log = Path.Combine(fixture.DataPath, "frontend.log");
+        int ScreensShown() => File.Exists(log) ? File.ReadAllText(log).Split(" screen").Length - 1 : 0;
+        var shown = ScreensShown();
+        using var frontend = fixture.StartFrontendProgram();
+        for (var i = 0; i < 150 && ScreensShown() == shown; i++)
+            await Task.Delay(200);
+        await Task.Delay(1000);
+
+        Process.Start("kill", ["-TERM", frontend.Id.ToString()]).WaitForExit();
+        var exited = frontend.WaitForExit(TimeSpan.FromSeconds(20));
+        if (!exited)
+            frontend.Kill();
+        Assert.True(exited);
+        Assert.Equal(0, frontend.ExitCode);
+        // Its shutdown command may have stopped the service
+        if (await fixture.ServiceExitedAsync())
+            await fixture.StartServiceAsync();
     }
 
     [Fact]

@@ -90,6 +90,12 @@ public class ServiceFixture : IAsyncLifetime
         return frontend;
     }
 
+    /// <summary>
+    /// The terminal frontend program as the README starts it, without a terminal (its screen goes nowhere)
+    /// </summary>
+    public Process StartFrontendProgram() =>
+        Start("sh", "-c", $"exec \"{BinPath("001_MelviFenFrontend/src", "MelviFen.Frontend")}\" < /dev/null > /dev/null");
+
     public string ReadSettingsFile() => File.ReadAllText(Path.Combine(DataPath, "appsettings.json"));
 
     private Process Start(string fileName, params string[] arguments)

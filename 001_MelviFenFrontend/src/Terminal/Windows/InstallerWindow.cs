@@ -103,7 +103,7 @@ public class InstallerWindow : WindowView
                     {
                         title = "Node Engine Start Result";
                         message = response ?? "Unknown response";
-                        success = response != null && response.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase);
+                        success = response != null && response.StartsWith("SUCCESS", StringComparison.OrdinalIgnoreCase);
                     }
 
                     Application.Invoke(() =>

@@ -290,7 +290,7 @@ public class NodeSelectionWindow : WindowView
                 {
                     var errorMessage = $"Error: Failed to load nodes ({response.StatusCode})";
                     _statusLabel.Text = errorMessage;
-                    _statusLabel.X = Pos.Center() - (errorMessage.Length / 2);
+                    _statusLabel.X = Pos.Center();
                 });
                 AppLogger.LogError($"Failed to load nodes: {response.StatusCode} - {responseContent}");
             }
@@ -301,7 +301,7 @@ public class NodeSelectionWindow : WindowView
             {
                 var errorMessage = $"Error loading nodes: {ex.Message}";
                 _statusLabel.Text = errorMessage;
-                _statusLabel.X = Pos.Center() - (errorMessage.Length / 2);
+                _statusLabel.X = Pos.Center();
             });
             AppLogger.LogError($"Exception loading nodes: {ex.Message}");
         }

@@ -119,7 +119,17 @@ public class TerminalLoginWindow : Window
                             Task.Run(async () =>
                             {
                                 AppLogger.LogInfo("Checking node configuration after login...");
-                                var config = await _signalRService.GetConfiguration();
+                                NodeConfiguration? config;
+                                try
+                                {
+                                    config = await _signalRService.GetConfiguration();
+                                }
+                                catch (Exception ex)
+                                {
+                                    AppLogger.LogError($"Node configuration check failed: {ex.Message}");
+                                    Application.Invoke(() => MessageBox.ErrorQuery(App, "Error", $"An unexpected error occurred:\n{ex.Message}", ["Ok"]));
+                                    return;
+                                }
                                 
                                 Application.Invoke(() =>
                                 {
@@ -134,7 +144,16 @@ public class TerminalLoginWindow : Window
                                         // Go to installer/dashboard directly
                                         Task.Run(async () =>
                                         {
-                                            var installed = await _signalRService.IsEngineInstalled();
+                                            // This window is gone: where the check fails, the engine starter still leads on
+                                            var installed = false;
+                                            try
+                                            {
+                                                installed = await _signalRService.IsEngineInstalled();
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                AppLogger.LogError($"Engine installation check failed: {ex.Message}");
+                                            }
                                             Application.Invoke(() =>
                                             {
                                                 if (parent == null) return;
