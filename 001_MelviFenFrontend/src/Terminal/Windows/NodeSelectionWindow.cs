@@ -14,7 +14,6 @@ using MelviFen.Frontend.Logging;
 using MelviFen.Frontend.Services;
 using MelviFen.Shared.Settings;
 using ButtonView = Terminal.Gui.Views.Button;
-using ComboBoxView = Terminal.Gui.Views.ListView;
 using LabelView = Terminal.Gui.Views.Label;
 using WindowView = Terminal.Gui.Views.Window;
 
@@ -27,7 +26,7 @@ public class NodeSelectionWindow : WindowView
     private readonly InstallerWindow _installerWindow;
     private readonly HttpClient _httpClient;
     private readonly Settings _settings;
-    private ComboBoxView _nodeComboBox;
+    private ListView _nodeListView;
     private LabelView _statusLabel;
     private ButtonView _selectButton;
     private List<NodeDetailsDto> _nodes = new List<NodeDetailsDto>();
@@ -57,31 +56,28 @@ public class NodeSelectionWindow : WindowView
 
     private void InitializeComponents()
     {
-        var message = "Which node do you want to install?";
         var titleLabel = new LabelView
         {
-            Text = message,
+            Text = "Which node do you want to install?",
             X = Pos.Center(),
             Y = Pos.Center() - 4,
             CanFocus = false
         };
 
-        var initialMessage = "Loading your nodes...";
         _statusLabel = new LabelView
         {
-            Text = initialMessage,
+            Text = "Loading your nodes...",
             X = Pos.Center(),
             Y = Pos.Center() - 2,
             CanFocus = false
         };
 
-        // Center the combobox
-        var comboBoxWidth = 60;
-        _nodeComboBox = new ComboBoxView();
-        _nodeComboBox.X = Pos.Center();
-        _nodeComboBox.Y = Pos.Center() + 1;
-        _nodeComboBox.Width = comboBoxWidth;
-        _nodeComboBox.Height = 4;
+        // Center the node list
+        _nodeListView = new ListView();
+        _nodeListView.X = Pos.Center();
+        _nodeListView.Y = Pos.Center() + 1;
+        _nodeListView.Width = 60;
+        _nodeListView.Height = 4;
 
         var buttonText = "Select Node";
         _selectButton = new ButtonView
@@ -97,14 +93,14 @@ public class NodeSelectionWindow : WindowView
         _selectButton.Accepting += (s, e) =>
         {
             AppLogger.LogInfo("Select button clicked!");
-            AppLogger.LogInfo($"ComboBox SelectedItem: {_nodeComboBox.SelectedItem}");
+            AppLogger.LogInfo($"ComboBox SelectedItem: {_nodeListView.SelectedItem}");
             AppLogger.LogInfo($"Nodes count: {_nodes.Count}");
             
             e.Handled = true;
             
-            if (_nodeComboBox.SelectedItem >= 0 && _nodeComboBox.SelectedItem < _nodes.Count)
+            if (_nodeListView.SelectedItem >= 0 && _nodeListView.SelectedItem < _nodes.Count)
             {
-                var selectedNode = _nodes[_nodeComboBox.SelectedItem.Value];
+                var selectedNode = _nodes[_nodeListView.SelectedItem.Value];
                 AppLogger.LogInfo($"Node selected via button: {selectedNode.Name} (Id: {selectedNode.Id})");
 
                 // Disable button while processing
@@ -133,14 +129,13 @@ public class NodeSelectionWindow : WindowView
                                 var installed = await _signalRService.IsEngineInstalled();
                                 Application.Invoke(() =>
                                 {
-                                    parent?.Add(installed ? (View)_dashboardWindow : (View)_installerWindow);
+                                    parent?.Add(installed ? _dashboardWindow : _installerWindow);
                                 });
                             });
                         }
                         else
                         {
-                            var errorMessage = "Failed to configure node. Please try again.";
-                            _statusLabel.Text = errorMessage;
+                            _statusLabel.Text = "Failed to configure node. Please try again.";
                             _statusLabel.X = Pos.Center();
                         }
                     });
@@ -148,11 +143,11 @@ public class NodeSelectionWindow : WindowView
             }
             else
             {
-                AppLogger.LogWarning($"Invalid selection: SelectedItem={_nodeComboBox.SelectedItem}, Count={_nodes.Count}");
+                AppLogger.LogWarning($"Invalid selection: SelectedItem={_nodeListView.SelectedItem}, Count={_nodes.Count}");
             }
         };
 
-        Add(titleLabel, _statusLabel, _nodeComboBox, _selectButton);
+        Add(titleLabel, _statusLabel, _nodeListView, _selectButton);
     }
 
     public void Reload()
@@ -169,9 +164,9 @@ public class NodeSelectionWindow : WindowView
             {
                 _selectButton.Enabled = false;
             }
-            if (_nodeComboBox != null)
+            if (_nodeListView != null)
             {
-                _nodeComboBox.SetSource(new ObservableCollection<string>(new List<string>()));
+                _nodeListView.SetSource(new ObservableCollection<string>(new List<string>()));
             }
         });
         
@@ -195,8 +190,7 @@ public class NodeSelectionWindow : WindowView
                 await Task.Delay(200);
             }
             
-            string portalBaseUrl = _settings.PortalBaseUrl;
-            string url = portalBaseUrl.TrimEnd('/') + "/node/user-owned";
+            string url = _settings.PortalBaseUrl.TrimEnd('/') + "/node/user-owned";
             AppLogger.LogInfo($"Fetching nodes from: {url}");
 
             // Ensure we have an access token before making the request
@@ -253,19 +247,17 @@ public class NodeSelectionWindow : WindowView
                         {
                             var nodeNames = _nodes.Select(n => $"{n.Id}  -  {n.Name}").ToList();
 
-                            _nodeComboBox.SetSource(new ObservableCollection<string>(nodeNames));
+                            _nodeListView.SetSource(new ObservableCollection<string>(nodeNames));
                             _selectButton.Enabled = true;
 
-                            var statusMessage = $"Found {_nodes.Count} registered node(s). Select one to continue:";
-                            _statusLabel.Text = statusMessage;
+                            _statusLabel.Text = $"Found {_nodes.Count} registered node(s). Select one to continue:";
                             
                             // Center the status label
                             _statusLabel.X = Pos.Center();
                         }
                         else
                         {
-                            var noNodesMessage = "No registered nodes found for your account.";
-                            _statusLabel.Text = noNodesMessage;
+                            _statusLabel.Text = "No registered nodes found for your account.";
 
                             // Center the simplified message
                             _statusLabel.X = Pos.Center();
@@ -277,8 +269,7 @@ public class NodeSelectionWindow : WindowView
                 {
                     Application.Invoke(() =>
                     {
-                        var errorMessage = "Error: API returned unsuccessful response";
-                        _statusLabel.Text = errorMessage;
+                        _statusLabel.Text = "Error: API returned unsuccessful response";
                         _statusLabel.X = Pos.Center();
                     });
                     AppLogger.LogError("API returned unsuccessful response");
@@ -288,8 +279,7 @@ public class NodeSelectionWindow : WindowView
             {
                 Application.Invoke(() =>
                 {
-                    var errorMessage = $"Error: Failed to load nodes ({response.StatusCode})";
-                    _statusLabel.Text = errorMessage;
+                    _statusLabel.Text = $"Error: Failed to load nodes ({response.StatusCode})";
                     _statusLabel.X = Pos.Center();
                 });
                 AppLogger.LogError($"Failed to load nodes: {response.StatusCode} - {responseContent}");
@@ -299,8 +289,7 @@ public class NodeSelectionWindow : WindowView
         {
             Application.Invoke(() =>
             {
-                var errorMessage = $"Error loading nodes: {ex.Message}";
-                _statusLabel.Text = errorMessage;
+                _statusLabel.Text = $"Error loading nodes: {ex.Message}";
                 _statusLabel.X = Pos.Center();
             });
             AppLogger.LogError($"Exception loading nodes: {ex.Message}");
