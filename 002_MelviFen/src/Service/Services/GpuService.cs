@@ -396,8 +396,7 @@ public class GpuService
                 if (!string.IsNullOrWhiteSpace(version))
                 {
                     var normalized = NormalizeNvidiaDriverVersion(version);
-                    string result = normalized != version ? $"{version} / {normalized}" : version;
-                    return result;
+                    return normalized != version ? $"{version} / {normalized}" : version;
                 }
             }
         }
@@ -653,10 +652,10 @@ public class GpuService
             }
 
             // Check the system vendor
-            string cpuPath = "/sys/class/dmi/id/sys_vendor";
-            if (File.Exists(cpuPath))
+            string sysVendorPath = "/sys/class/dmi/id/sys_vendor";
+            if (File.Exists(sysVendorPath))
             {
-                string vendor = File.ReadAllText(cpuPath).Trim().ToLower();
+                string vendor = File.ReadAllText(sysVendorPath).Trim().ToLower();
                 if (vendor.Contains("vmware") || vendor.Contains("virtualbox") ||
                     vendor.Contains("qemu") || vendor.Contains("microsoft corporation"))
                 {
@@ -720,7 +719,7 @@ public class GpuService
             // Fallback: compare the current user name
             try
             {
-                return System.Environment.UserName.Equals("root", StringComparison.OrdinalIgnoreCase);
+                return Environment.UserName.Equals("root", StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

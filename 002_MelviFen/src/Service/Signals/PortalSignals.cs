@@ -20,14 +20,14 @@ namespace MelviFen.Service.Signals;
 
 public class PortalSignals
 {
-    private Microsoft.Extensions.Logging.ILogger<PortalSignals> _logger;
-    private readonly Microsoft.Extensions.Options.IOptionsMonitor<MelviFen.Shared.Settings.Settings> _settings;
-    private readonly MelviFen.Service.Services.IHubManagerService _hubManagerService;
+    private ILogger<PortalSignals> _logger;
+    private readonly IOptionsMonitor<Settings> _settings;
+    private readonly IHubManagerService _hubManagerService;
     private readonly IConfiguration _configuration;
     public PortalSignals(
-        Microsoft.Extensions.Logging.ILogger<PortalSignals> logger,
-        Microsoft.Extensions.Options.IOptionsMonitor<MelviFen.Shared.Settings.Settings> settings,
-        MelviFen.Service.Services.IHubManagerService hubManagerService,
+        ILogger<PortalSignals> logger,
+        IOptionsMonitor<Settings> settings,
+        IHubManagerService hubManagerService,
         IConfiguration configuration)
     {
         _logger = logger;
@@ -39,7 +39,7 @@ public class PortalSignals
     /// <summary>
     /// Get logs from the service
     /// </summary>
-    public async Task<MelviFen.Shared.Models.PortalResult<string>> GetLogsAsync()
+    public async Task<PortalResult<string>> GetLogsAsync()
     {
         try
         {
@@ -51,7 +51,7 @@ public class PortalSignals
                 .ToList();
 
             if (existingFiles.Count == 0)
-                return MelviFen.Shared.Models.PortalResult<string>.Fail("No log files found");
+                return PortalResult<string>.Fail("No log files found");
 
             using MemoryStream memoryStream = new MemoryStream();
             using (ZipArchive archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, leaveOpen: true))
@@ -67,23 +67,23 @@ public class PortalSignals
 
             memoryStream.Position = 0;
             string base64 = Convert.ToBase64String(memoryStream.ToArray());
-            return MelviFen.Shared.Models.PortalResult<string>.Ok(base64);
+            return PortalResult<string>.Ok(base64);
         }
         catch (Exception ex)
         {
-            return MelviFen.Shared.Models.PortalResult<string>.Fail($"{ex}");
+            return PortalResult<string>.Fail($"{ex}");
         }
     }
 
     /// <summary>
     /// Update Node Deployer settings from UpdateSettingsDto
     /// </summary>
-    public async Task<MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>> UpdateNodeDeployerSettings(MelviFen.Service.Models.UpdateSettingsDto updateSettingsDto)
+    public async Task<PortalResult<UpdateSettingsDto>> UpdateNodeDeployerSettings(UpdateSettingsDto updateSettingsDto)
     {
         try
         {
             _logger.LogInformation("UpdateAppSettings called");
-            _logger.LogInformation("Update data: {Fields}", string.Join(", ", typeof(MelviFen.Service.Models.UpdateSettingsDto).GetProperties()
+            _logger.LogInformation("Update data: {Fields}", string.Join(", ", typeof(UpdateSettingsDto).GetProperties()
                 .Where(p => p.GetValue(updateSettingsDto) != null)
                 .Select(p => p.Name)));
 
@@ -94,7 +94,7 @@ public class PortalSignals
             if (!File.Exists(appsettingsPath))
             {
                 _logger.LogError("appsettings.json not found at: {Path}", appsettingsPath);
-                return MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>.Fail("appsettings.json not found");
+                return PortalResult<UpdateSettingsDto>.Fail("appsettings.json not found");
             }
 
             // Read and parse the existing JSON
@@ -195,7 +195,7 @@ public class PortalSignals
             else
             {
                 _logger.LogError("Settings section not found in appsettings.json");
-                return MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>.Fail("Settings section not found in appsettings.json");
+                return PortalResult<UpdateSettingsDto>.Fail("Settings section not found in appsettings.json");
             }
             // Serialize back to JSON with formatting
             string updatedJson = JsonSerializer.Serialize(appsettingsDict, new JsonSerializerOptions { WriteIndented = true });
@@ -206,11 +206,11 @@ public class PortalSignals
             ((IConfigurationRoot)_configuration).Reload();
 
             _logger.LogInformation("Configuration written to: {Path}", appsettingsPath);
-            MelviFen.Service.Models.UpdateSettingsDto result = new MelviFen.Service.Models.UpdateSettingsDto();
+            UpdateSettingsDto result = new UpdateSettingsDto();
 
-            foreach (var prop in typeof(MelviFen.Shared.Settings.Settings).GetProperties())
+            foreach (var prop in typeof(Settings).GetProperties())
             {
-                var targetProp = typeof(MelviFen.Service.Models.UpdateSettingsDto).GetProperty(prop.Name);
+                var targetProp = typeof(UpdateSettingsDto).GetProperty(prop.Name);
                 if (targetProp != null && targetProp.CanWrite)
                     targetProp.SetValue(result, prop.GetValue(_settings.CurrentValue));
             }
@@ -221,22 +221,22 @@ public class PortalSignals
         catch (Exception ex)
         {
             _logger.LogError(ex, "UpdateAppSettings failed");
-            return MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>.Fail($"{ex}");
+            return PortalResult<UpdateSettingsDto>.Fail($"{ex}");
         }
     }
 
     /// <summary>
     /// Get Node Deployer settings for UpdateSettingsDto
     /// </summary>
-    public Task<MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>> GetNodeDeployerSettings()
+    public Task<PortalResult<UpdateSettingsDto>> GetNodeDeployerSettings()
     {
         try
         {
             _logger.LogInformation("GetConfiguration called");
-            MelviFen.Service.Models.UpdateSettingsDto result = new MelviFen.Service.Models.UpdateSettingsDto();
-            foreach (var prop in typeof(MelviFen.Shared.Settings.Settings).GetProperties())
+            UpdateSettingsDto result = new UpdateSettingsDto();
+            foreach (var prop in typeof(Settings).GetProperties())
             {
-                var targetProp = typeof(MelviFen.Service.Models.UpdateSettingsDto).GetProperty(prop.Name);
+                var targetProp = typeof(UpdateSettingsDto).GetProperty(prop.Name);
                 if (targetProp != null && targetProp.CanWrite)
                     targetProp.SetValue(result, prop.GetValue(_settings.CurrentValue));
             }
@@ -245,7 +245,7 @@ public class PortalSignals
         catch (Exception ex)
         {
             _logger.LogError(ex, "GetNodeDeployerSettings failed");
-            return Task.FromResult(MelviFen.Shared.Models.PortalResult<MelviFen.Service.Models.UpdateSettingsDto>.Fail($"{ex}"));
+            return Task.FromResult(PortalResult<UpdateSettingsDto>.Fail($"{ex}"));
         }
     }
 
